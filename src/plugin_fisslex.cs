@@ -456,8 +456,8 @@ namespace plugins
             // The serializer's XML declaration and CancelarNfseEnvio wrapper are stripped. What is
             // left has Pedido as its root, and that string is what gets sent.
             strOrig = strOrig.Replace("<?xml version=\"1.0\"?>", "");
-            strOrig = strOrig.Replace("<CancelarNfseEnvio xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" ", "");
             strOrig = strOrig.Replace("xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" ", "");
+            strOrig = strOrig.Replace("<CancelarNfseEnvio xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" ", "");
             // Both namespace spellings are removed. Whichever one the serializer emitted, the
             // opening tag is then fully consumed.
             strOrig = strOrig.Replace("xmlns=\"http:/www.abrasf.org.br/nfse.xsd\">", "");
@@ -957,11 +957,11 @@ namespace plugins
                 nfseDest.ValoresNfse.AliquotaSpecified = false;
                 nfseDest.ValoresNfse.ValorIssSpecified = false;
                 nfseDest.ValoresNfse.ValorLiquidoNfse = nfseOrig.Servico.Valores.ValorServicos
-                     - (nfseOrig.Servico.Valores.ValorPisSpecified ? 0 : nfseOrig.Servico.Valores.ValorPis)
-                     - (nfseOrig.Servico.Valores.ValorCofinsSpecified ? 0 : nfseOrig.Servico.Valores.ValorCofins)
-                     - (nfseOrig.Servico.Valores.ValorInssSpecified ? 0 : nfseOrig.Servico.Valores.ValorInss)
-                     - (nfseOrig.Servico.Valores.ValorIrSpecified ? 0 : nfseOrig.Servico.Valores.ValorIr)
-                     - (nfseOrig.Servico.Valores.ValorCsllSpecified ? 0 : nfseOrig.Servico.Valores.ValorCsll);
+                     - (nfseOrig.Servico.Valores.ValorPisSpecified ? nfseOrig.Servico.Valores.ValorPis : 0)
+                     - (nfseOrig.Servico.Valores.ValorCofinsSpecified ? nfseOrig.Servico.Valores.ValorCofins : 0)
+                     - (nfseOrig.Servico.Valores.ValorInssSpecified ? nfseOrig.Servico.Valores.ValorInss : 0)
+                     - (nfseOrig.Servico.Valores.ValorIrSpecified ? nfseOrig.Servico.Valores.ValorIr : 0)
+                     - (nfseOrig.Servico.Valores.ValorCsllSpecified ? nfseOrig.Servico.Valores.ValorCsll : 0);
             }
             nfseDest.ValorCreditoSpecified = false;
             if (nfseOrig.PrestadorServico != null && nfseOrig.PrestadorServico.Endereco != null)
