@@ -393,7 +393,7 @@ namespace plugins
             Log.WriteLine("erros? " + ret.Length);
             if (ret.Length > 0)
             {
-                Log.WriteLine("ConsultaRps com Erros !!!");
+                Log.WriteLine("ConsultaNfse com Erros !!!");
                 string retornos = "";
 
                 for (int i = 0; i < ret.Length; i++)
@@ -401,7 +401,7 @@ namespace plugins
                     retornos += "<MensagemRetorno><Codigo>" + ret[i].Codigo + "</Codigo><Mensagem>" + ret[i].Mensagem + "</Mensagem><Correcao>" + ret[i].Correcao + "</Correcao></MensagemRetorno>";
                 }
 
-                resposta = "<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + retornos + "</ListaMensagemRetorno></ConsultarNfseRpsResposta>";
+                resposta = "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" + retornos + "</ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
             }
             else
             {

@@ -188,10 +188,13 @@ namespace proxy_cancelamento
     public class CancelarNfseSoap : SoapHttpClientProtocol
     {
         // The address comes from the appSettings entry named after the proxy (e.g.
-        // "proxy_sinop.WS_CancelarNfse"), or is the municipality's own.
+        // "proxy_sinop.WS_CancelarNfse"), or is the municipality's own. It is read from the
+        // configuration file itself: under Mono, ConfigurationManager.AppSettings comes back empty
+        // once a SOAP call has loaded System.Web's configuration.
         public CancelarNfseSoap(string url)
         {
-            this.Url = ConfigurationManager.AppSettings[this.GetType().FullName] ?? url;
+            KeyValueConfigurationElement endereco = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[this.GetType().FullName];
+            this.Url = endereco == null ? url : endereco.Value;
         }
 
         [SoapDocumentMethod("FISS-LEXaction/AWS_CANCELARNFSE.Execute", RequestElementName = "WS_CancelarNfse.Execute", RequestNamespace = "FISS-LEX", ResponseElementName = "WS_CancelarNfse.ExecuteResponse", ResponseNamespace = "FISS-LEX", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]

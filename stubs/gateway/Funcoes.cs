@@ -47,12 +47,14 @@ namespace Funcoes
     public static class FunGenericas
     {
         /// <summary>
-        /// The value the host's configuration holds for that CNPJ and name (appSettings key
-        /// "cnpj.name"), "" when none.
+        /// The value the host's configuration file holds for that CNPJ and name (appSettings key
+        /// "cnpj.name"), "" when none. Under Mono, ConfigurationManager.AppSettings comes back
+        /// empty once a SOAP call has loaded System.Web's configuration, so the file is read.
         /// </summary>
         public static string BuscaComplementosConfigurador(string cnpj, string nome)
         {
-            return ConfigurationManager.AppSettings[cnpj + "." + nome] ?? "";
+            KeyValueConfigurationElement valor = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[cnpj + "." + nome];
+            return valor == null ? "" : valor.Value;
         }
     }
 }
