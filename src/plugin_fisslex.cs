@@ -242,7 +242,7 @@ namespace plugins
            "<InfNfse>\n" +
               "<Numero>" + lista[0].InnerText + "</Numero>\n" +
               "<CodigoVerificacao>" + lista2[0].InnerText + "</CodigoVerificacao>\n" +
-              "<DataEmissao>" + dataEmissaoRps + "</DataEmissao>\n" +
+              "<DataEmissao>" + dataEmissao + "</DataEmissao>\n" +
               "<DeclaracaoPrestacaoServico>\n" +
                  "<InfDeclaracaoPrestacaoServico>\n" +
                    "<Rps>\n" +
@@ -251,7 +251,7 @@ namespace plugins
                        "<Serie>" + lista4[0].InnerText + "</Serie>\n" +
                        "<Tipo>" + lista5[0].InnerText + "</Tipo>\n" +
                       "</IdentificacaoRps>\n" +
-                      "<DataEmissao>" + dataEmissao + "</DataEmissao>\n" +
+                      "<DataEmissao>" + dataEmissaoRps + "</DataEmissao>\n" +
                       "<Status>0</Status>\n" +
                    "</Rps>\n" +
                   "<Competencia>" + competencia + "</Competencia>\n" +

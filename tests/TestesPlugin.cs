@@ -121,7 +121,7 @@ namespace testes_fisslex
             Assert.Contains("<Situacao>4</Situacao>", resposta);
             Assert.Contains("<InfNfse>\n<Numero>1</Numero>", resposta);
             Assert.Contains("<IdentificacaoRps>\n<Numero>7</Numero>", resposta);
-            Assert.Contains("<DataEmissao>2026-12-13T00:00:00</DataEmissao>", resposta);
+            Assert.Contains("</IdentificacaoRps>\n<DataEmissao>2026-12-13T00:00:00</DataEmissao>", resposta);
             Assert.Equal(new[] { "44555666000199", "67890" }, File.ReadAllLines("lotes\\10000000000202.tomador.1"));
 
             resposta = ConsultaLote("10000000000202", "999999");
