@@ -1124,15 +1124,19 @@ namespace plugins
             if (orig.Tomador != null)
             {
                 dest.Tomador = new proxy_consultanfse.tcIdentificacaoTomador();
-                dest.Tomador.CpfCnpj = new proxy_consultanfse.tcCpfCnpj();
-                // A document longer than 11 characters goes to Cnpj, otherwise to Cpf.
-                if (orig.Tomador.CpfCnpj.Item.Length > 11)
+                // A taker file with an empty first line gives no document, and none is sent.
+                if (orig.Tomador.CpfCnpj != null)
                 {
-                    dest.Tomador.CpfCnpj.Cnpj = orig.Tomador.CpfCnpj.Item;
-                }
-                else
-                {
-                    dest.Tomador.CpfCnpj.Cpf = orig.Tomador.CpfCnpj.Item;
+                    dest.Tomador.CpfCnpj = new proxy_consultanfse.tcCpfCnpj();
+                    // A document longer than 11 characters goes to Cnpj, otherwise to Cpf.
+                    if (orig.Tomador.CpfCnpj.Item.Length > 11)
+                    {
+                        dest.Tomador.CpfCnpj.Cnpj = orig.Tomador.CpfCnpj.Item;
+                    }
+                    else
+                    {
+                        dest.Tomador.CpfCnpj.Cpf = orig.Tomador.CpfCnpj.Item;
+                    }
                 }
                 dest.Tomador.InscricaoMunicipal = orig.Tomador.InscricaoMunicipal;
                 // The state registration is always sent as an empty string.
@@ -1169,14 +1173,17 @@ namespace plugins
         private void GeraArqTomador(string cnpj, XmlDocument nota, string numNfse)
         {
             string nomeArq = cnpj + ".tomador." + numNfse;
-            StreamWriter arq = new StreamWriter("lotes\\" + nomeArq);
-            // The first two child nodes are written as document and municipal registration, in the
-            // order ConverteConsultarNfseEnvio reads them. A reply that orders them differently
-            // will be misread there.
-            XmlNodeList listaTomadorNFSE = nota.GetElementsByTagName("IdentificacaoTomador");
-            arq.WriteLine(listaTomadorNFSE[0].ChildNodes.Item(0).InnerText);
-            arq.WriteLine(listaTomadorNFSE[0].ChildNodes.Item(1).InnerText);
-            arq.Close();
+            // The writer is closed even when a reply without the taker's identification throws.
+            using (StreamWriter arq = new StreamWriter("lotes\\" + nomeArq))
+            {
+                // The first two child nodes are written as document and municipal registration, in the
+                // order ConverteConsultarNfseEnvio reads them. A reply that orders them differently
+                // will be misread there.
+                XmlNodeList listaTomadorNFSE = nota.GetElementsByTagName("IdentificacaoTomador");
+                arq.WriteLine(listaTomadorNFSE[0].ChildNodes.Item(0).InnerText);
+                arq.WriteLine(listaTomadorNFSE[0].ChildNodes.Item(1).InnerText);
+                arq.Close();
+            }
 
         }
 

@@ -151,6 +151,10 @@ namespace testes_fisslex
             string resposta = ConsultaNfse("10000000000404", "202600000000001");
             Assert.StartsWith("<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaNfse><CompNfse><Nfse><InfNfse><Numero>1</Numero>", resposta);
 
+            // A stored file with no document: the query goes by the municipal registration.
+            File.WriteAllLines("lotes\\10000000000404.tomador.1", new[] { "", "67890" });
+            Assert.Contains("<ListaNfse><CompNfse><Nfse><InfNfse><Numero>1</Numero>", ConsultaNfse("10000000000404", "202600000000001"));
+
             // Another taker in the stored file: the service finds no NFS-e.
             File.WriteAllLines("lotes\\10000000000404.tomador.1", new[] { "12345678909", "" });
             Assert.Contains("<Codigo>99</Codigo>", ConsultaNfse("10000000000404", "202600000000001"));
