@@ -91,7 +91,6 @@ namespace plugins
             strOrig = x.OuterXml;
             Log.WriteLine("ENVIO assinado\r\n" + strOrig);
 
-            transmitir = new proxy_fisslex_recepcaoloterps.WS_RecepcionarLoteRps();
             transmitir.Url = url + "recepcionarloterps";
             Log.WriteLine("URL = " + transmitir.Url);
 
